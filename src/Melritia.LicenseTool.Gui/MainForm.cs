@@ -407,6 +407,7 @@ namespace Melritia.LicenseTool.Gui
             Col("c7", "状态", 55);
             Col("c8", "签发时间", 90, true);
             page.Controls.Add(_grid);
+            _grid.BringToFront();   // Fill 的表格须在 z 序最前，否则被顶部查询栏盖住表头和第一行
 
             return page;
         }
