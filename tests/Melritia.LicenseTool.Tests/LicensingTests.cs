@@ -45,7 +45,7 @@ namespace Melritia.LicenseTool.Tests
             Assert.Contains("机器码不匹配", LicenseVerifier.Verify(json, "AAAA-BBBB-CCCC-DDDD-EEEE").Reason);
             Assert.Contains("kid 不符", LicenseVerifier.Verify(SignedJson(key, "LIC-2025"), null).Reason);
 
-            foreach (var text in new[] { "", "not a licence", "[1, 2]", "{\"Kid\":\"LIC-2026\"}" })
+            foreach (var text in new[] { "", "not a licence", "[1, 2]", "{\"Kid\":\"LIC-2026\",\"Payload\":null}" })
             {
                 var r = LicenseVerifier.Verify(text, null);
                 Assert.False(r.Ok);

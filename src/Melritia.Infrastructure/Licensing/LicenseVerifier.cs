@@ -12,7 +12,7 @@ namespace Melritia.Infrastructure.Licensing
         public static (bool Ok, string Reason, string? Kid, LicenseInfo? Info) Verify(string json, string? machineCode)
         {
             var envelope = Read<LicenseEnvelope>(json);
-            if (envelope == null || envelope.Payload.Length == 0 || envelope.Signature.Length == 0)
+            if (envelope == null || string.IsNullOrEmpty(envelope.Payload) || string.IsNullOrEmpty(envelope.Signature))
                 return (false, "不是许可证文件（内容无法识别）", null, null);
             var info = Read<LicenseInfo>(envelope.Payload);
             if (envelope.Kid != BuiltinPublicKey.Kid)
