@@ -398,14 +398,14 @@ namespace Melritia.LicenseTool.Gui
                 AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
                 ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing
             };
-            Col("c1", "许可证号", 130, true);
-            Col("c2", "客户名称", 150);
-            Col("c3", "机器码", 130, true);
-            Col("c4", "授权期", 50);
-            Col("c5", "生效日", 65, true);
-            Col("c6", "到期日", 65, true);
-            Col("c7", "状态", 55);
-            Col("c8", "签发时间", 90, true);
+            Col("Serial", "许可证号", 130, true);
+            Col("Customer", "客户名称", 150);
+            Col("MachineCode", "机器码", 130, true);
+            Col("Period", "授权期", 50);
+            Col("NotBefore", "生效日", 65, true);
+            Col("Expire", "到期日", 65, true);
+            Col("Status", "状态", 55);
+            Col("Issued", "签发时间", 90, true);
             page.Controls.Add(_grid);
             _grid.BringToFront();   // Fill 的表格须在 z 序最前，否则被顶部查询栏盖住表头和第一行
 
@@ -438,7 +438,7 @@ namespace Melritia.LicenseTool.Gui
                     int idx = _grid.Rows.Add(r.Serial, r.Customer, r.MachineCode, r.PeriodText,
                         r.NotBeforeText, r.ExpireText, r.StatusText, r.IssuedText);
                     _grid.Rows[idx].Tag = r;
-                    var cell = _grid.Rows[idx].Cells["c7"];
+                    var cell = _grid.Rows[idx].Cells["Status"];
                     if (r.StatusText == "已过期") cell.Style.ForeColor = Color.Firebrick;
                     else if (r.StatusText == "即将到期") cell.Style.ForeColor = Color.DarkOrange;
                     else if (r.StatusText == "有效") cell.Style.ForeColor = Color.SeaGreen;
