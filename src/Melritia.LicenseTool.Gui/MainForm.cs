@@ -269,11 +269,12 @@ namespace Melritia.LicenseTool.Gui
             var customer = _txtCustomer.Text.Trim();
             if (customer.Length == 0) { Warn("请填写客户名称。"); return; }
 
-            (DateTimeOffset, string) ep;
-            try { ep = ComputeExpire(); }
+            DateTimeOffset expire;
+            string period;
+            try { (expire, period) = ComputeExpire(); }
             catch (Exception ex) { Warn("日期设置有误：" + ex.Message); return; }
             var notBefore = ComputeNotBefore();
-            if (ep.Item1 <= notBefore) { Warn("到期日必须晚于生效日。"); return; }
+            if (expire <= notBefore) { Warn("到期日必须晚于生效日。"); return; }
 
             try
             {
@@ -284,8 +285,8 @@ namespace Melritia.LicenseTool.Gui
                     Customer = customer,
                     Serial = _txtSerial.Text.Trim(),
                     NotBefore = notBefore,
-                    ExpireAt = ep.Item1,
-                    PeriodText = ep.Item2,
+                    ExpireAt = expire,
+                    PeriodText = period,
                     Kid = _cfg.Kid,
                     IssuedBy = _cfg.IssuedBy,
                     Remark = _txtRemark.Text.Trim()
