@@ -111,7 +111,7 @@ namespace Melritia.LicenseTool.Gui
             page.Controls.Add(_txtMachine);
             page.Controls.Add(Btn("粘贴", 512, 16, 62, 27, (_, _) =>
             {
-                try { _txtMachine.Text = System.Windows.Forms.Clipboard.GetText().Trim(); }
+                try { _txtMachine.Text = Clipboard.GetText().Trim(); }
                 catch { Warn("读取剪贴板失败，请手工粘贴。"); }
             }));
             page.Controls.Add(Btn("取本机", 580, 16, 76, 27, (_, _) =>
@@ -188,8 +188,7 @@ namespace Melritia.LicenseTool.Gui
             page.Controls.Add(_txtOutDir);
             page.Controls.Add(Btn("选择…", 512, 246, 62, 27, (_, _) =>
             {
-                using var dlg = new FolderBrowserDialog();
-                dlg.Description = "选择许可证文件保存目录";
+                using var dlg = new FolderBrowserDialog { Description = "选择许可证文件保存目录" };
                 if (dlg.ShowDialog(this) == DialogResult.OK)
                     _txtOutDir.Text = dlg.SelectedPath;
             }));
@@ -527,8 +526,8 @@ namespace Melritia.LicenseTool.Gui
             page.Controls.Add(_txtVerifyFile);
             page.Controls.Add(Btn("选择…", 668, 18, 62, 27, (_, _) =>
             {
-                var dlg = new OpenFileDialog { Filter = "许可证文件|*.lic|所有文件|*.*" };
-                using (dlg) if (dlg.ShowDialog(this) == DialogResult.OK) _txtVerifyFile.Text = dlg.FileName;
+                using var dlg = new OpenFileDialog { Filter = "许可证文件|*.lic|所有文件|*.*" };
+                if (dlg.ShowDialog(this) == DialogResult.OK) _txtVerifyFile.Text = dlg.FileName;
             }));
             page.Controls.Add(Btn("本机机器码", 738, 18, 100, 27, (_, _) =>
             {
@@ -602,8 +601,7 @@ namespace Melritia.LicenseTool.Gui
             page.Controls.Add(_txtKeyPath);
             page.Controls.Add(Btn("选择…", 668, 18, 62, 27, (_, _) =>
             {
-                var dlg = new OpenFileDialog { Filter = "私钥文件|*.txt|所有文件|*.*" };
-                using (dlg)
+                using (var dlg = new OpenFileDialog { Filter = "私钥文件|*.txt|所有文件|*.*" })
                 {
                     if (dlg.ShowDialog(this) == DialogResult.OK)
                     {
@@ -669,8 +667,7 @@ namespace Melritia.LicenseTool.Gui
                     "如果程序里的公钥没有同步更新，新签发的许可证将无法被客户系统接受。\n\n确定要生成吗？",
                     "生成新密钥对", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK)
                 return;
-            var dlg = new FolderBrowserDialog { Description = "选择新密钥保存目录" };
-            using (dlg)
+            using (var dlg = new FolderBrowserDialog { Description = "选择新密钥保存目录" })
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 try
