@@ -105,7 +105,7 @@ namespace Melritia.LicenseTool.Gui
             var page = new TabPage("① 签发许可证") { BackColor = Color.FromArgb(252, 251, 249), Padding = new Padding(16) };
 
             // 机器码
-            page.Controls.Add(Lbl("机器码", 16, 20, 88));
+            page.Controls.Add(Lbl("机器码", 16, 20));
             _txtMachine = Txt(104, 18, 400);
             _txtMachine.CharacterCasing = CharacterCasing.Upper;
             page.Controls.Add(_txtMachine);
@@ -132,18 +132,18 @@ namespace Melritia.LicenseTool.Gui
             });
 
             // 客户名
-            page.Controls.Add(Lbl("客户名称", 16, 58, 88));
+            page.Controls.Add(Lbl("客户名称", 16, 58));
             _txtCustomer = Txt(104, 56, 470);
             page.Controls.Add(_txtCustomer);
 
             // 许可证号
-            page.Controls.Add(Lbl("许可证号", 16, 96, 88));
+            page.Controls.Add(Lbl("许可证号", 16, 96));
             _txtSerial = Txt(104, 94, 300, NewSerial());
             page.Controls.Add(_txtSerial);
             page.Controls.Add(Btn("重新生成", 412, 92, 82, 27, (_, _) => _txtSerial.Text = NewSerial()));
 
             // 授权期
-            page.Controls.Add(Lbl("授权期", 16, 136, 88));
+            page.Controls.Add(Lbl("授权期", 16, 136));
             _rbMonths = new RadioButton { Text = "按月", Left = 104, Top = 138, Width = 60, Checked = true };
             _numMonths = new NumericUpDown { Left = 166, Top = 136, Width = 64, Minimum = 1, Maximum = 60, Value = 12 };
             _rbDays = new RadioButton { Text = "按天", Left = 244, Top = 138, Width = 60 };
@@ -161,7 +161,7 @@ namespace Melritia.LicenseTool.Gui
             _dtExpire.ValueChanged += refresh;
 
             // 生效日
-            page.Controls.Add(Lbl("生效日", 16, 174, 88));
+            page.Controls.Add(Lbl("生效日", 16, 174));
             _dtFrom = new DateTimePicker
             {
                 Left = 104, Top = 172, Width = 132,
@@ -178,12 +178,12 @@ namespace Melritia.LicenseTool.Gui
             page.Controls.Add(_lblExpire);
 
             // 备注
-            page.Controls.Add(Lbl("备注", 16, 212, 88));
+            page.Controls.Add(Lbl("备注", 16, 212));
             _txtRemark = Txt(104, 210, 470);
             page.Controls.Add(_txtRemark);
 
             // 输出目录
-            page.Controls.Add(Lbl("输出目录", 16, 250, 88));
+            page.Controls.Add(Lbl("输出目录", 16, 250));
             _txtOutDir = Txt(104, 248, 400, _cfg.OutDir);
             page.Controls.Add(_txtOutDir);
             page.Controls.Add(Btn("选择…", 512, 246, 62, 27, (_, _) =>
