@@ -13,12 +13,12 @@ namespace Melritia.LicenseTool.Tests
     /// <summary>像 Program.Main 那样建出主窗口并显示（Xvfb 下），设置与台账放在临时目录。</summary>
     public sealed class MainFormTests : IDisposable
     {
-        private readonly string Home = Path.Combine(Path.GetTempPath(), "melritia-" + Guid.NewGuid().ToString("N"));
+        private readonly string _home = Path.Combine(Path.GetTempPath(), "melritia-" + Guid.NewGuid().ToString("N"));
         private readonly MainForm _form;
 
         public MainFormTests()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
             _form = new MainForm();
             _form.Show();
         }
@@ -26,7 +26,7 @@ namespace Melritia.LicenseTool.Tests
         public void Dispose()
         {
             _form.Dispose();
-            Directory.Delete(Home, true);
+            Directory.Delete(_home, true);
         }
 
         private T Field<T>(string name) =>
@@ -40,7 +40,7 @@ namespace Melritia.LicenseTool.Tests
         public void StartShowsFourTabsLedgerPathAndExpiry()
         {
             Assert.Equal(4, All(_form).OfType<TabControl>().Single().TabPages.Count);
-            Assert.Equal("台账：" + Path.Combine(Home, "Melritia", "LicenseTool", "ledger.db"),
+            Assert.Equal("台账：" + Path.Combine(_home, "Melritia", "LicenseTool", "ledger.db"),
                 _form.Controls.OfType<StatusStrip>().Single().Items[0].Text);
             Assert.Equal("到期日：" + DateTime.Today.AddMonths(12).ToString("yyyy-MM-dd") + " 23:59:59（12 个月）",
                 Field<Label>("_lblExpire").Text);
@@ -63,7 +63,7 @@ namespace Melritia.LicenseTool.Tests
         [Fact]
         public void SignWritesVerifiedLicenseLedgerRowAndRemembersOutDir()
         {
-            var outDir = Path.Combine(Home, "out");
+            var outDir = Path.Combine(_home, "out");
             Field<TextBox>("_txtOutDir").Text = outDir;
             Field<TextBox>("_txtMachine").Text = "HD7K-3M9P-QX2W-8TZR-5N4C";
             Field<TextBox>("_txtCustomer").Text = "测试客户";
